@@ -12,129 +12,25 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal sealed partial class DittoWindow : Form {
     /// <summary>
-    /// Resumes a saved draft only when the stored state says the form stopped on metadata page 1
-    /// and the browser is still on builder step 1. Otherwise it returns quietly and leaves the page
-    /// as it is.
-    /// </summary>
-    async Task RestoreDraft() {
-        try {
-            if (!File.Exists(Draft.PreferencesFile)) return;
-            UiPreferences preferences = Draft.LoadPreferences();
-            // A FormState of 7 and a MetadataPage of 1 are the only stored state this resume path
-            // accepts. Any other pair returns before the page is touched.
-            if (preferences.FormState != 7 || preferences.MetadataPage != 1) return;
-            // The \b keeps "/builder/1" from also matching paths such as "/builder/10".
-            if (!await BrowserMatches("/builder/1\\b")) return;
-            SetStatus("Recuperando portada y audio guardados para evitar una espera en el portal...");
-            await InvokeOnUi(() => InCue.Visible = false);
-            // If a visible alert or the page text says a collaborator was not recognized, Next is
-            // pressed once to get past it. The track-metadata steps below depend on that.
-            if (await BrowserMatches("(()=>{const t=(document.body.innerText||'').toLocaleLowerCase();return /colaborador.*no est|no se reconoce al colaborador|collaborator.*not recognized/.test(t)||[...document.querySelectorAll('.alert.show,.alert-danger,[role=alert]')].some(e=>e.getClientRects().length>0&&/colaborador|collaborator/.test(e.innerText.toLocaleLowerCase()))})()")) await ClickText(new string[] {"Siguiente", "Next"});
-            await WaitForAnyText(180000, new string[] {"Anadir metadatos para una pista", "Añadir metadatos para una pista", "Add metadata for a track"});
-            await ClickText(new string[] {"Anadir metadatos para una pista", "Añadir metadatos para una pista", "Add metadata for a track"});
-            await WaitForAnyText(60000, new string[] {"Titulo de la pista", "Título de la pista", "Track title"});
-            await ClickText(new string[] {"Guardar metadatos", "Save metadata"});
-            await WaitForAnyText(60000, new string[] {"Expandir detalles de la pista", "Expand track details"});
-            SetStatus("Preparando la publicación en la plataforma...");
-            // Artwork is uploaded here only when it was chosen for early upload and the file still
-            // exists. Otherwise it is left to ProcessData.
-            if (preferences.EarlyArtwork && File.Exists(preferences.ArtworkPath)) {
-                await ClickText(new string[] {"Expandir detalles de la pista", "Expand track details"});
-                await SetFirstVisibleTextInput(preferences.ArtworkPath);
-                await WaitForAnyText(120000, new string[] {"Confirmar", "Confirm"});
-                await ClickConfirmArtwork();
-            }
-            // Jumps straight to builder step 2 so the release details are filled on the next page
-            // instead of the current one.
-            await Navigate(Url("https://dashboard.dittomusic.com/releases/v2/builder/2"));
-            // Preferences are read again after the portal steps so ProcessData gets the values as
-            // stored at this point.
-            UiPreferences complete = Draft.LoadPreferences();
-            // Files already handled early are passed as empty paths so ProcessData does not attach
-            // them a second time. The genre and language are mapped to their English option names,
-            // since those are what the portal selects use.
-            await ProcessData(new ReleaseData {
-                Title = complete.Title,
-                Genre = GenreEnglish(complete.Genre),
-                SubGenre = complete.SubGenre,
-                ReleaseDate = complete.ReleaseDate,
-                TrackTitle = complete.TrackTitle,
-                SongwriterLabel = complete.SongwriterLabel,
-                ArtistLabel = complete.ArtistLabel,
-                Language = LanguageEnglish(complete.Language),
-                PreviewDuration = "1:00",
-                ArtworkPath = preferences.EarlyArtwork ? "" : complete.ArtworkPath,
-                AudioPath = preferences.EarlyAudio ? "" : complete.AudioPath
-            }, true);
-        } catch (Exception ex) { SetStatus("No se pudo recuperar todo el borrador. Puedes revisar y continuar: " + ex.Message); } finally { await InvokeOnUi(() => InCue.Visible = false); }
-    }
-
-    /// <summary>
-    /// Searches the portal for an existing release and asks the user before continuing if one looks
-    /// the same. Declining throws, which ends the current run.
-    /// </summary>
-    async Task CheckPossibleDuplicate(ReleaseData data) {
-        // Skips the check when it is turned off, or when there is no title or genre to search on.
-        if (!await ConfigureButton.IsDuplicateCheckEnabled() || string.IsNullOrWhiteSpace(data.Title) || string.IsNullOrWhiteSpace(data.Genre)) return;
-        SetStatus("Revisando si el lanzamiento ya existe...");
-        // The portal's language selection is read before searching so it can be restored
-        // afterwards. The search fields share the form with it.
-        string currentLanguage = await Evaluate("(()=>{const e=document.querySelector('#language');return e?e.selectedOptions[0].innerText.trim():''})()") as string;
-        await SetText("#releaseTitle", data.Title);
-        await SelectNative("#genre", data.Genre);
-        await SetText("input[name=songSearch]", data.TrackTitle);
-        await ClickText(new string[] { "Buscar", "Search" });
-        await WaitForAnyText(30000, new string[] { "No se encontraron resultados", "Mostrando resultados", "Showing results", "No results found" });
-        string json = await Evaluate("JSON.stringify([...document.querySelectorAll('div,p,span')].map(e=>e.innerText).filter(t=>t&&t.includes('Lanzamiento estrenado')&&t.length<360).slice(0,8))") as string;
-        // Only "Inglés" maps back to "en"; any other non-empty label restores "es".
-        if (!string.IsNullOrWhiteSpace(currentLanguage)) await SelectNative("#language", currentLanguage == "Inglés" ? "en" : "es");
-        // The script can return the string "null", so that value is treated the same as empty.
-        if (json == "null" || string.IsNullOrWhiteSpace(json)) return;
-        string normalizedTitle = Normalize(data.Title), normalizedType = Normalize(data.ReleaseType), normalizedDate = Normalize(data.ReleaseDate), normalizedLabel = Normalize(data.SongwriterLabel), normalizedArtist = Normalize(data.ArtistLabel);
-        foreach (string result in new JavaScriptSerializer().Deserialize<string[]>(json)) {
-            int index = result.IndexOf("Lanzamiento estrenado", StringComparison.OrdinalIgnoreCase);
-            if (index < 0) continue;
-            string normalized = Normalize(result);
-            // A result counts as a duplicate only when all five normalized fields appear in its
-            // text. An empty field normalizes to text that is contained in any result, so that
-            // field never rules a match out.
-            bool sameIdentity = normalized.Contains(normalizedTitle) && normalized.Contains(normalizedType) && normalized.Contains(normalizedDate) && normalized.Contains(normalizedLabel) && normalized.Contains(normalizedArtist);
-            if (!sameIdentity) continue;
-            // The default button is No, so pressing Enter cancels rather than continuing with a
-            // possible duplicate.
-            DialogResult answer = MessageBox.Show(Strings.DuplicateMessage, Strings.DuplicateTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2);
-            if (answer != DialogResult.Yes) throw new InvalidOperationException(Strings.DuplicateCancelled);
-            // The first confirmed match ends the check, so the user is asked at most once.
-            return;
-        }
-    }
-
-    /// <summary>
     /// Saves the draft, reattaches any files the page lost, then blocks until the user approves the
     /// save through reviewContinuation.
     /// </summary>
     async Task ConfirmBeforeProcessing(ReleaseData data) {
         SetStatus("Revisión completada. Esperando confirmación manual antes de guardar el lanzamiento y la pista.");
-        // These flags drive UpdateStateBadge. The badge shows REVIEW while awaitingReview is true
-        // and isRunning is false.
-        awaitingReview = true; isRunning = false; pauseRequested = false; ConfigureButton.SetWaitingForConfirmation(); UpdateStateBadge();
-        await EnsureBrowser(); UiPreferences currentPreferences = Draft.LoadPreferences();
-        // The draft is saved with FormState 45 and a final true, so a reopened session sees this
-        // review stage.
-        Draft.Save(data, currentPreferences.Mode, currentPreferences.EarlyArtwork, currentPreferences.EarlyAudio, currentPreferences.MetadataPage, currentPreferences.FormState, 45, SelectedGenres, SelectedPlatforms, SelectedPlatformsRaw, IsAllPlatformsMode, true);
-        // The artwork input is refilled only when early artwork is enabled and the input currently
-        // holds no file.
-        if (currentPreferences.EarlyArtwork && string.IsNullOrWhiteSpace(await Selected("input[id^=ArtworkUploaderDropArea][type=file]"))) await SetFirstVisibleTextInput(data.ArtworkPath);
-        // The audio input, matched by its .wav accept filter, is refilled only when it holds no
-        // file.
-        if (!string.IsNullOrWhiteSpace(data.AudioPath) && string.IsNullOrWhiteSpace(await Selected("input[type=file][accept*='.wav']"))) await SetFiles("input[type=file][accept*='.wav']", data.AudioPath);
-        ConfigureButton.DisableForAwaitingConfirmation();
-        // The task below completes only when something sets a result. OnWindowClosed cancels it,
-        // and awaiting a cancelled task throws TaskCanceledException.
+        // These flags drive UpdateStateBadge, which shows REVIEW while awaitingReview is true.
+        // isRunning stays true, since «Continuar canción» only approves a running batch.
+        awaitingReview = true; pauseRequested = false; pause.Enabled = false; resume.Enabled = true; UpdateStateBadge();
+        // The checkpoint is saved, so a reopened session finds this song at its review stage.
+        recovery.Save();
+        // The cover and audio inputs are refilled only when the page shows them holding no file.
+        if (await Selected("input[type=file][accept*='image']") == "") await SetFile("input[type=file][accept*='image']", data.CoverPath);
+        if (!string.IsNullOrWhiteSpace(data.AudioPath) && await Selected("input[type=file][accept*='.wav']") == "") await SetFileInputAsync("input[type=file][accept*='.wav']", data.AudioPath);
+        // The task below completes only when «Continuar canción» sets a result. OnWindowClosed
+        // cancels it, and awaiting a cancelled task throws TaskCanceledException.
         reviewContinuation = new TaskCompletionSource<bool>();
         await reviewContinuation.Task;
         // After approval the flags return to running, so the badge shows IN PROGRESS again.
-        reviewContinuation = null; ConfigureButton.SetWaitingForReview(); awaitingReview = false; pauseRequested = false; isRunning = true; UpdateStateBadge();
+        reviewContinuation = null; awaitingReview = false; pauseRequested = false; isRunning = true; UpdateStateBadge();
         Log("Confirmación", "Autorizar guardado", "Confirmado por la usuaria");
     }
 
@@ -146,11 +42,10 @@ internal sealed partial class DittoWindow : Form {
         // If a pause was already requested, the handler does not wait for a resume before
         // navigating.
         if (isRunning && !pauseRequested) {
-            PauseButton_Click(null, null);
+            TogglePause(null, null);
             await WaitUntilResumed();
         }
-        // This URL has no scheme, unlike the https address used in StepOpenMusicPage.
-        await Navigate("dashboard.dittomusic.com/music");
+        await Navigate("https://dashboard.dittomusic.com/music");
         SetStatus("Regresando al panel de lanzamientos.");
     }
 
@@ -190,33 +85,6 @@ internal sealed partial class DittoWindow : Form {
         // A failed file write is ignored, so logging never interrupts the automation. The
         // on-screen history still receives the line.
         try { File.AppendAllText(logFile, text + Environment.NewLine); } catch { }
-    }
-
-    /// <summary>
-    /// Polls every 300 ms. It has no timeout, so it returns only once pauseRequested is cleared.
-    /// </summary>
-    async Task WaitUntilResumed() {
-        while (pauseRequested) await Task.Delay(300);
-    }
-
-    /// <summary>
-    /// The expression is inserted raw into the script and can call isUsable. Script errors count as
-    /// "not yet".
-    /// </summary>
-    async Task WaitFor(string expression, int timeout) {
-        string script = "(()=>{const isUsable=element=>{if(!element)return false;let style=getComputedStyle(element);return element.getClientRects().length>0&&style.visibility!=='hidden'&&style.display!=='none'&&style.pointerEvents!=='none'&&!element.disabled&&element.getAttribute('aria-disabled')!=='true'};return Boolean(" + expression + ")})()";
-        int elapsed = 0;
-        // Elapsed time counts only the 300 ms delays and not the evaluation time. A 10000 ms
-        // timeout therefore means about 34 polls, and the real wait can be longer.
-        while (elapsed < timeout) {
-            bool ok = false;
-            try { ok = (await Evaluate(script)) is bool b && b; } catch { ok = false; }
-            if (ok) return;
-            await Task.Delay(300); elapsed += 300;
-        }
-        // Thrown once the time runs out. Callers that need the step to be optional catch this
-        // exception.
-        throw new TimeoutException("No termina de cargar: " + expression);
     }
 
     /// <summary>
@@ -277,50 +145,6 @@ internal sealed partial class DittoWindow : Form {
     }
 
     /// <summary>
-    /// Looks for the assistant balloon and tries small candidate controls one by one until the
-    /// balloon text disappears. Each candidate is tagged with data-ditto-probe so it can be clicked
-    /// later.
-    /// </summary>
-    async Task CloseDittoBotNoticeIfPresent() {
-        object result = null, balloons = null;
-        // Up to four attempts 500 ms apart. The loop exits early as soon as the balloon query
-        // returns a non-empty list.
-        for (int attempt = 0; attempt < 4; attempt++) {
-            balloons = await Evaluate("JSON.stringify([...document.querySelectorAll('div,section,aside,form,button')].filter(e=>/que sonido le parece a la b/i.test(e.innerText)&&re.test(e.innerText)&&e.querySelector('input')).map(e=>{let r=e.getBoundingClientRect(),d=document.elementFromPoint(r.left+r.width/2,r.top+r.height/2);return{x:r.left,y:r.top,w:r.width,h:r.height,depth:(function(n){let i=0;while(n){i++;n=n.parentElement}return i})(e),dot:d?{x:d.getBoundingClientRect().left,y:d.getBoundingClientRect().top,w:d.getBoundingClientRect().width,h:d.getBoundingClientRect().height}:null}}))");
-            result = await Evaluate("JSON.stringify([...document.querySelectorAll('button,a,div,span')].map((e,n)=>{let t=(e.innerText||e.textContent||e.title||e.getAttribute('aria-label')||'').trim().replace(/\\s+/g,' ').slice(0,40),s=getComputedStyle(e),r=e.getBoundingClientRect();e.dataset.dittoProbe=n;return{i:n,tag:e.tagName,text:t,visible:r.width>0&&r.height>0&&s.display!=='none'&&s.visibility!=='hidden'&&s.pointerEvents!=='none',x:r.left,y:r.top,w:r.width,h:r.height,cls:String(e.className).slice(0,80),aria:e.getAttribute('aria-label')||''}}).filter(e=>e.visible&&e.w<80&&e.h<80&&(/cerrar|close|descartar|dismiss|archivar|x|×/i.test(e.text+' '+e.aria+' '+e.cls)||e.text.length===0)))");
-            if (balloons != null && balloons.ToString() != "[]" && balloons.ToString() != "null") break;
-            await Task.Delay(500);
-        }
-        // Candidates are taken from the last attempt even if no balloon was ever seen.
-        if (result == null || result.ToString() == "[]" || result.ToString() == "null") return;
-        string json = result.ToString();
-        var controls = new JavaScriptSerializer().Deserialize<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>>(json);
-        Log("Ayuda", "Depurar", "Se evaluaron " + controls.Count + " controles visibles sin instrucciones de usuario.");
-        foreach (var control in controls) {
-            double w = Convert.ToDouble(control["w"]), h = Convert.ToDouble(control["h"]), y = Convert.ToDouble(control["y"]), x = Convert.ToDouble(control["x"]);
-            // Only controls up to 56 px on each side are tried. The script already dropped
-            // anything 80 px or larger.
-            if (w > 56 || h > 56) continue;
-            string text = control["text"].ToString().ToLowerInvariant();
-            // An empty label or a lone "x" or "×" counts as a close control, as do the listed
-            // words.
-            bool explicitClose = Regex.IsMatch(text, "^$|^(x|×)$") || Regex.IsMatch(text, "cerrar|close|descartar|dismiss|archivar|ask.*(later|no)|no gracias|not now|later|hide|esconder|chat|bubble|help|support|ayuda|soporte");
-            if (!explicitClose) continue;
-            // Clicks the element by the index it was tagged with during the probe. It assumes the
-            // page has not re-rendered since then.
-            await Evaluate("document.querySelector('[data-ditto-probe=\"" + control["i"] + "\"]').click()");
-            // The one-second pause gives the balloon time to close before the check below.
-            await Task.Delay(1000);
-            object remains = await Evaluate("JSON.stringify([...document.querySelectorAll('div,p,span,label,legend')].some(e=>/que sonido le parece a la b/i.test(e.innerText)))");
-            bool stillVisible = remains is string s && s.Contains("true");
-            Log("Ayuda", "Archivar mensaje", stillVisible ? ("Control ignorado: x=" + Math.Round(x) + ", y=" + Math.Round(y) + ", w=" + Math.Round(w) + ", h=" + Math.Round(h) + ", clase=" + control["cls"] + ", etiqueta=" + control["aria"] + ", texto=" + text) : ("Pulsado x=" + Math.Round(x) + ", y=" + Math.Round(y) + ", clase=" + control["cls"] + ", etiqueta=" + control["aria"] + ", texto=" + text));
-            // Stops at the first click that makes the balloon text go away.
-            if (!stillVisible) return;
-        }
-        Log("Ayuda", "Verificar cierre", "Se detectó la ayuda, pero no se encontró un control claramente seguro.");
-    }
-
-    /// <summary>
     /// Checks whether the page text contains the given text, using the same normalization as
     /// WaitForAnyText.
     /// </summary>
@@ -356,9 +180,9 @@ internal sealed partial class DittoWindow : Form {
         try { await WaitForAnyText(timeout, labels); } catch { return false; }
         int elapsed = 0;
         while (elapsed < Math.Min(timeout, 120000)) {
-            if (ConfigureButton.Paused || ConfigureButton.WaitingForReview) return false;
+            if (pauseRequested || awaitingReview) return false;
             // Clicks only while the run state is Running. A failed click propagates to the caller.
-            if (ConfigureButton.Running) try { await ClickText(labels); return true; } catch { throw; }
+            if (isRunning) try { await ClickText(labels); return true; } catch { throw; }
             await Task.Delay(250); elapsed += 250;
         }
         return false;
@@ -397,7 +221,7 @@ internal sealed partial class DittoWindow : Form {
         // Option texts are stored on window and read back in a second call.
         await Evaluate("(()=>{const collaborator=document.querySelector('#newArtistsList .select-search');const options=[...collaborator.querySelectorAll('.dropdown[style*=\"block\"] .select-search-option')];window.__lanritraOptions=options.map(o=>o.innerText.trim());return JSON.stringify(window.__lanritraOptions)})()");
         object options = await Evaluate("window.__lanritraOptions");
-        string json = options == null ? "[]" : options.ToString();
+        string json = options == null ? "[]" : new JavaScriptSerializer().Serialize(options);
         int index = -1;
         var serializer = new JavaScriptSerializer();
         var all = serializer.Deserialize<string[]>(json);
@@ -428,34 +252,14 @@ internal sealed partial class DittoWindow : Form {
     }
 
     /// <summary>
-    /// Clicks at the element's centre with real mouse input. Returns false when the element is
-    /// missing or smaller than 1 px.
-    /// </summary>
-    async Task<bool> ClickBrowserElement(string elementExpression) {
-        object screen = await InvokeOnUi(() => { var b = GetBrowserBounds(); return new double[] { SystemInformation.VirtualScreen.Left + b.Left, SystemInformation.VirtualScreen.Top + b.Top, b.Width, b.Height }; });
-        object result = await Evaluate("(()=>{const e=" + elementExpression + ";if(!e)return null;const r=e.getBoundingClientRect();if(r.width<1||r.height<1)return null;return [r.left+r.width/2,r.top+r.height/2]})()");
-        var ser = new JavaScriptSerializer();
-        if (result == null) return false;
-        var p = ser.Deserialize<double[]>(result.ToString()); var s = ser.Deserialize<double[]>(screen.ToString());
-        // Screen point = browser origin + page coordinate × browser size / 100. For example,
-        // origin 100, centre 50 and width 800 give 100 + 50 × 800 / 100 = 500.
-        int x = (int)(s[0] + p[0] * s[2] / 100), y = (int)(s[1] + p[1] * s[3] / 100); VirtualInput.ClickPoint(x, y); return true;
-
-    }
-
-    /// <summary>
     /// Sends a real mouse click to the first usable control whose text exactly equals a label.
     /// Unlike ClickText it does not wait first.
     /// </summary>
     async Task ClickRealText(params string[] labels) {
         StringBuilder items = new StringBuilder();
         for (int index = 0; index < labels.Length; index++) { if (index > 0) items.Append(","); items.Append("n('" + labels[index].ToLowerInvariant().Replace("'", "\\'") + "')"); }
-        object screen = await InvokeOnUi(() => { var b = GetBrowserBounds(); return new double[] { SystemInformation.VirtualScreen.Left + b.Left, SystemInformation.VirtualScreen.Top + b.Top, b.Width, b.Height }; });
-        object result = await Evaluate("(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();const usable=e=>{let s=getComputedStyle(e);return e.getClientRects().length>0&&s.visibility!=='hidden'&&s.display!=='none'&&s.pointerEvents!=='none'&&!e.disabled&&e.getAttribute('aria-disabled')!=='true'};const boxes=[...document.querySelectorAll('button,a,[role=button]')];const target=boxes.find(e=>usable(e)&&(()=>{const h=e.innerText||e.textContent||e.value;return [" + items + "].some(x=>n(h)===n(x))})())||null;if(!target)return null;const r=target.getBoundingClientRect();return [r.left+r.width/2,r.top+r.height/2]})()");
-        var ser = new JavaScriptSerializer();
-        if (result == null) throw new Exception("No se encontró un paso visible para continuar.");
-        var point = ser.Deserialize<double[]>(result.ToString()); var target = ser.Deserialize<double[]>(screen.ToString());
-        int x = (int)(target[0] + point[0] * target[2] / 100), y = (int)(target[1] + point[1] * target[3] / 100); VirtualInput.ClickPoint(x, y);
+        bool clicked = await ClickBrowserElement(ActionableAnyTextExpression("[" + items + "]", false));
+        if (!clicked) throw new Exception("No se encontró un paso visible para continuar.");
     }
 
     /// <summary>
@@ -465,12 +269,8 @@ internal sealed partial class DittoWindow : Form {
     async Task ClickRealTextStartsWith(params string[] labels) {
         StringBuilder items = new StringBuilder();
         for (int index = 0; index < labels.Length; index++) { if (index > 0) items.Append(","); items.Append("n('" + labels[index].ToLowerInvariant().Replace("'", "\\'") + "')"); }
-        object screen = await InvokeOnUi(() => { var b = GetBrowserBounds(); return new double[] { SystemInformation.VirtualScreen.Left + b.Left, SystemInformation.VirtualScreen.Top + b.Top, b.Width, b.Height }; });
-        object result = await Evaluate(ActionableAnyTextExpression("[" + items + "]", true) + "?.getBoundingClientRect()");
-        var ser = new JavaScriptSerializer();
-        if (result == null) throw new Exception("No se encontró un paso visible para continuar.");
-        var point = ser.Deserialize<double[]>(result.ToString()); var target = ser.Deserialize<double[]>(screen.ToString());
-        int x = (int)(target[0] + point[0] * target[2] / 100), y = (int)(target[1] + point[1] * target[3] / 100); VirtualInput.ClickPoint(x, y);
+        bool clicked = await ClickBrowserElement(ActionableAnyTextExpression("[" + items + "]", true));
+        if (!clicked) throw new Exception("No se encontró un paso visible para continuar.");
 
     }
 
@@ -479,18 +279,13 @@ internal sealed partial class DittoWindow : Form {
     /// appear.
     /// </summary>
     async Task ClickConfirmArtwork() {
-        object screen = await InvokeOnUi(() => { var b = GetBrowserBounds(); return new double[] { SystemInformation.VirtualScreen.Left + b.Left, SystemInformation.VirtualScreen.Top + b.Top, b.Width, b.Height }; });
-        object result = await Evaluate(ActionableAnyTextExpression("['confirmar','confirm']", false) + "?.getBoundingClientRect()");
-        var ser = new JavaScriptSerializer();
         // When the control is missing, the error includes the file-related page text and the
         // visible button labels.
-        if (result == null) {
+        if (!await ClickBrowserElement(ActionableAnyTextExpression("['confirmar','confirm']", false))) {
             object diagnostic = await Evaluate("JSON.stringify([...document.querySelectorAll('div,p,span,li,label')].map(e=>[e,(e.innerText||e.textContent||'').trim().toLocaleLowerCase(),document.activeElement===e?1:0]).filter(x=>{const n=x[1];return n.includes('archivo')||n.includes('file')||n.includes('supporting')||n.includes('upstream')}).sort((a,b)=>(b[2]-a[2]))[0].join('|'))");
             object buttons = await Evaluate("JSON.stringify([...document.querySelectorAll('button,a,[role=button]')].filter(e=>e.getClientRects().length>0).map(e=> (e.innerText||e.textContent||e.value||'').trim()))");
             throw new Exception("No se muestra Confirmar; corrige el archivo antes de continuar. Actividad: " + diagnostic + " · Opciones: " + buttons);
         }
-        var point = ser.Deserialize<double[]>(result.ToString()); var target = ser.Deserialize<double[]>(screen.ToString());
-        int x = (int)(target[0] + point[0] * target[2] / 100), y = (int)(target[1] + point[1] * target[3] / 100); VirtualInput.ClickPoint(x, y);
         Log("Cuadro", "Confirmar", "Confirmado el contenedor profundo detectado por inspección visual.");
         await WaitForAnyText(12000, new string[] { "Continuar", "Continue" });
     }
@@ -499,12 +294,7 @@ internal sealed partial class DittoWindow : Form {
     /// Real click on the first usable control whose text starts with the add-track-metadata label.
     /// </summary>
     async Task OpenTrackMetadata() {
-        object screen = await InvokeOnUi(() => { var b = GetBrowserBounds(); return new double[] { SystemInformation.VirtualScreen.Left + b.Left, SystemInformation.VirtualScreen.Top + b.Top, b.Width, b.Height }; });
-        object result = await Evaluate(ActionableAnyTextExpression("['añadir metadatos para una pista','anadir metadatos para una pista','add metadata for a track']", true) + "?.getBoundingClientRect()");
-        var ser = new JavaScriptSerializer();
-        if (result == null) throw new Exception("No se encontró el acceso para añadir metadatos.");
-        var point = ser.Deserialize<double[]>(result.ToString()); var target = ser.Deserialize<double[]>(screen.ToString());
-        int x = (int)(target[0] + point[0] * target[2] / 100), y = (int)(target[1] + point[1] * target[3] / 100); VirtualInput.ClickPoint(x, y);
+        if (!await ClickBrowserElement(ActionableAnyTextExpression("['añadir metadatos para una pista','anadir metadatos para una pista','add metadata for a track']", true))) throw new Exception("No se encontró el acceso para añadir metadatos.");
     }
 
     /// <summary>
@@ -618,6 +408,38 @@ internal sealed partial class DittoWindow : Form {
     Task StepWaitProcessOrder() => WaitForAnyText(60000, new string[] { "Confirmar & Procesar Pedido", "Confirm & Process Order", "Confirm and Process Order" });
     Task<bool> StepIsProcessOrderGone() => BrowserMatches("!(/confirmar\\s*(?:&|y)\\s*procesar pedido|confirm\\s*(?:&|and)\\s*process order/i.test(document.body.innerText))");
     Task StepWaitProcessOrderGone() => WaitFor("!(/confirmar\\s*(?:&|y)\\s*procesar pedido|confirm\\s*(?:&|and)\\s*process order/i.test(document.body.innerText))", 60000);
+    Task FillSongs() => SetInput("input[name=numberOfTracks]", "1");
+    Task OpenAudioUpload() => ClickText(new string[] { "Subir audio", "Upload audio" });
+    Task OpenCoverUpload() => ClickText(new string[] { "Subir portada", "Upload artwork" });
+    Task FillCopyright(ReleaseData data) => SetInput("input[name=copyrightYear]", data.ReleaseDate.Year.ToString());
+    Task FillPublishingRights(ReleaseData data) => SetInput("input[name=publisher]", data.Label);
+    Task FillRightsHolders(ReleaseData data) => SetInput("input[name=rightsHolder]", data.Composer);
+    Task FillWriters(ReleaseData data) => SetInput("input[name=writer]", data.Composer);
+    Task FillProducers(ReleaseData data) => SetInput("input[name=producer]", data.Producer);
+    /// <summary>
+    /// The schedule counts as applied once the builder shows the release's own date.
+    /// </summary>
+    Task ApplyScheduleFor(ReleaseData data) => WaitFor("document.querySelector('input[name=releaseDate]').value==='" + data.ReleaseDate.ToString("yyyy/MM/dd") + "'", 10000);
+    /// <summary>
+    /// Paid extras raise the allowed sales count; anything but 0 stops the step for review.
+    /// </summary>
+    Task VerifyAllowedSalesZero() => WaitFor("document.querySelector('input[name=allowedSales]').value==='0'", 10000);
+    Task CheckLegalApproval() => SetChecked("#legalApproval", true);
+    Task ClickProcessPaymentMethod() => SetChecked("#paymentMethod", true);
+
+    /// <summary>
+    /// JSON-quoted JavaScript string literal, quotes included.
+    /// </summary>
+    string Js(string value) => json.Serialize(value);
+    /// <summary>
+    /// Names of the files a file input holds, comma-separated; null when the page has no such input.
+    /// </summary>
+    async Task<string> Selected(string selector) => await Evaluate("(()=>{const e=document.querySelector(" + Js(selector) + ");return e?[...e.files].map(f=>f.name).join(','):null})()") as string;
+    async Task ConnectExternalEdgeAsync() { edge = await EdgeCdp.OpenSelectedDittoTab(this); }
+    Task ApplyZoom(int percent) { web.ZoomFactor = percent / 100.0; return Task.CompletedTask; }
+    Task ForceEnglish() => Evaluate("(()=>{const e=document.querySelector('#language');if(!e||e.value==='en')return false;e.value='en';e.dispatchEvent(new Event('change',{bubbles:true}));return true})()");
+    async Task EnglishPortal() { await Navigate("https://dashboard.dittomusic.com/music"); await WaitFor("document.readyState==='complete'", 30000); await ForceEnglish(); }
+    void SetPortalLanguage(bool english) { portalLanguage = english ? "en" : "es"; }
 
     private sealed partial class LayoutDecorations {
         public Panel header, statusPanel, browserHead;

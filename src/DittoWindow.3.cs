@@ -11,6 +11,8 @@ sealed partial class DittoWindow : Form
 {
     sealed partial class i
     {
+        public DittoWindow fn;
+        public Panel statusPanel, browserHead;
         public void OnStatusPanelResize(object sender, EventArgs e)
         {
             // Keeps the badge 22 pixels from the right edge; the status text ends 40 pixels before
@@ -195,7 +197,7 @@ sealed partial class DittoWindow : Form
                     MarkSong("En curso", null);
                     try
                     {
-                        await UploadOne(releases[index], index + 1, releases.Count);
+                        await PublishBatchItem(releases[index], index + 1, releases.Count);
                         MarkSong("Completada", null);
                     }
                     catch (SkipReleaseException)
@@ -268,7 +270,7 @@ sealed partial class DittoWindow : Form
             {
                 // After a review for this song, a stage the page has already passed is not
                 // repeated; only the checkpoint URL is saved.
-                if (reviewedCurrentSong && await CurrentStageAlreadyPassed())
+                if (reviewedCurrentSong && await CurrentZoneIsBeyondTarget())
                 {
                     await SaveRecoveryUrl();
                     return;

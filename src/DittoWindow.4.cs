@@ -18,7 +18,7 @@ internal sealed partial class DittoWindow : Form
     /// argument means that step has no recovery of its own. number is 1-based, so the prefix reads
     /// e.g. "[2/5] " for the second of five songs.
     /// </summary>
-    private async Task PublishBatchItem(BatchItem data, int number, int total)
+    private async Task PublishBatchItem(ReleaseData data, int number, int total)
     {
         // Reset before any step runs, because the draft restore below may mark the song as already
         // reviewed, which then skips the duplicate check.
@@ -29,76 +29,78 @@ internal sealed partial class DittoWindow : Form
         // is restored only for the third song.
         if (number - 1 == resumeIndex)
         {
-            await RestoreDraft();
+            await RecoverDraft();
         }
         await RunStep(delegate {
-            return EnterReleaseFlowFromUsers();
+            return StepOpenMusicPage();
+        }, null);
+        await RunStep(async delegate {
+            await StepWaitCreateRelease();
+            await StepDetectLanguage();
         }, null);
         await RunStep(delegate {
-            return WaitForReleaseSelectionReady();
-        }, null);
-        await RunStep(delegate {
-            return SelectSingleRelease();
+            return StepClickCreateRelease();
         }, null);
         // The duplicate check runs after the single release is selected and before any field is
         // filled, and only when nothing earlier in this item has marked the song reviewed.
         if (!reviewedCurrentSong)
         {
-            await CheckPossibleDuplicate(data);
+            await CheckForDuplicateRelease(data);
         }
         await RunStep(delegate {
-            return FillBasic();
-        }, () => RecoverBasic());
+            return StepWaitReleaseTitle();
+        }, () => StepHasReleaseTitle());
         await RunStep(delegate {
             return FillSongs();
         }, null);
         await RunStep(delegate {
-            return FillReleaseData(data);
+            return SetReleaseName(data.Title);
         }, null);
-        await RunStep(delegate {
-            return ContinueFromReleaseToTracks();
-        }, () => RecoverReleaseToTracks());
+        await RunStep(async delegate {
+            await StepClickGetStarted();
+            await StepWaitBuilder1();
+        }, () => StepIsOnBuilder1());
         SetZone("Audio", prefix + "Subiendo audio...");
         await RunStep(delegate {
-            return WaitForAudioUploadReady();
+            return StepWaitFileInput();
         }, null);
         await RunStep(delegate {
             return OpenAudioUpload();
         }, null);
         await RunStep(delegate {
-            return UploadAudio(data);
+            return FillMetadata(data);
         }, null);
         await RunStep(delegate {
-            return WaitForAudioUploadComplete();
+            return StepWaitNextOnDetails();
         }, null);
         await RunStep(delegate {
-            return ContinueFromTracksToDetails();
+            return StepClickNextOnDetails();
         }, null);
         await RunStep(delegate {
-            return WaitForTrackDetailsReady();
-        }, () => RecoverTrackDetailsLoad());
+            return StepWaitUploadArtwork();
+        }, () => StepIsOnUploadArtwork());
         SetZone("Portada", prefix + "Subiendo portada...");
         await RunStep(delegate {
-            return WaitForCoverUploadReady();
+            return StepWaitArtworkInput();
         }, null);
         await RunStep(delegate {
             return OpenCoverUpload();
         }, null);
         await RunStep(delegate {
-            return UploadCover(data);
+            return FillArtwork(data);
         }, null);
         // The upload is logged before the preview wait, so the log shows the file name even if the
         // preview step later fails.
         Log("Portada", "Archivo cargado", Path.GetFileName(data.CoverPath));
         await RunStep(delegate {
-            return WaitForCoverPreview();
+            return StepWaitConfirmArtwork();
         }, null);
         await RunStep(delegate {
-            return WaitForCoverUploadComplete();
-        }, () => RecoverCoverUploadComplete());
+            return ConfirmCover();
+        }, () => StepIsOnBuilder2());
         SetZone("Detalles y créditos", prefix + "Completando detalles y créditos...");
         await RunStep(delegate {
-            return FillTrackDetailsGeneral();
+            return FillDetails(data);
         }, null);
         await RunStep(delegate {
             return FillCopyright(data);
@@ -122,7 +124,7 @@ internal sealed partial class DittoWindow : Form
         // message while the later log lines use this zone.
         currentZone = "Editar metadatos de pista";
         await RunStep(delegate {
-            return OpenTrackCreditsModal();
+            return StepOpenTrackMetadata();
         }, null);
         Log(currentZone, "Ventana abierta", "Créditos de la pista");
         // The credits modal is reopened before each role check, since every validation or
@@ -130,27 +132,27 @@ internal sealed partial class DittoWindow : Form
         // once for the producer role and once for lead vocals, as the log lines that follow each
         // call record.
         await RunStep(delegate {
-            return EnsureWriterIsValidatedByProducer(data);
+            return FillCurrentTrackMetadata(data);
         }, null);
         await RunStep(delegate {
-            return ConfirmWriterRole(data);
+            return StepAddLyricist();
         }, null);
         await RunStep(delegate {
-            return OpenTrackCreditsModal();
+            return OpenCredits();
         }, null);
         Log(currentZone, "Papel validado", "Letrista");
         await RunStep(delegate {
-            return EnsureMemberIsValidatedByEngineer(data);
+            return StepAddProducer();
         }, null);
         await RunStep(delegate {
-            return OpenTrackCreditsModal();
+            return OpenCredits();
         }, null);
         Log(currentZone, "Papel validado", "Productor");
         await RunStep(delegate {
-            return EnsureMemberIsValidatedByEngineer(data);
+            return StepAddLeadVocal();
         }, null);
         await RunStep(delegate {
-            return OpenTrackCreditsModal();
+            return OpenCredits();
         }, null);
         Log(currentZone, "Papel validado", "Voz principal");
         // Explicit lyrics are filled while the credits modal is still open, before the full
@@ -158,23 +160,24 @@ internal sealed partial class DittoWindow : Form
         if (data.ExplicitLyrics)
         {
             await RunStep(delegate {
-                return FillExplicitLyrics();
+                return StepMarkExplicit();
             }, null);
         }
         await RunStep(delegate {
-            return SaveFullTrackMetadata();
-        }, () => RecoverSaveFullTrackMetadata());
+            return StepSaveMetadata();
+        }, () => StepIsMetadataClosed());
         await RunStep(delegate {
-            return CloseTrackCreditsModal();
+            return StepWaitMetadataClosed();
         }, null);
         Log(currentZone, "Guardado", "Metadatos y créditos completos");
         currentZone = "Siguiente desde Detalles";
-        await RunStep(delegate {
-            return ReturnFromTrackDetailsToSchedule();
-        }, () => RecoverReturnToSchedule());
+        await RunStep(async delegate {
+            await StepClickNextOnTracks();
+            await StepWaitBuilder3();
+        }, () => StepIsOnBuilder3());
         SetZone("Programación", prefix + "Aplicando programación estándar...");
         await RunStep(delegate {
-            return FillSchedule();
+            return FillSchedule(data);
         }, null);
         await RunStep(delegate {
             return ApplyScheduleFor(data);
@@ -184,22 +187,23 @@ internal sealed partial class DittoWindow : Form
         if (data.PublishedBefore)
         {
             await RunStep(delegate {
-                return SelectPreviouslyReleased();
+                return StepAnswerReleasedBefore();
             }, null);
         }
         await RunStep(delegate {
-            return ContinueToDates();
-        }, () => RecoverContinueToDates());
+            return StepClickNextOnHistory();
+        }, () => StepIsOnBuilder4());
         SetZone("Tiendas", prefix + "Seleccionando tiendas...");
         await RunStep(delegate {
-            return WaitForStoresReady();
+            return StepWaitBuilder4();
         }, null);
         await RunStep(delegate {
-            return ConfigureStores();
+            return StepSelectAllStores();
         }, null);
-        await RunStep(delegate {
-            return ContinueToLegalApproval();
-        }, () => RecoverLegalApproval());
+        await RunStep(async delegate {
+            await StepClickNextOnStores();
+            await StepWaitBuilder5();
+        }, () => StepIsOnBuilder5());
         // This runs after the legal approval page is reached and before the approval box is
         // checked, so a nonzero allowed sales value stops the step there.
         await RunStep(delegate {
@@ -209,24 +213,26 @@ internal sealed partial class DittoWindow : Form
         await RunStep(delegate {
             return CheckLegalApproval();
         }, null);
-        await RunStep(delegate {
-            return ClickLastContinue();
-        }, () => RecoverLastContinue());
+        await RunStep(async delegate {
+            await StepClickCompleteRelease();
+            await StepWaitProcessOrder();
+        }, () => StepHasProcessOrder());
         Log(currentZone, "Avance", "Lanzamiento completo aceptado");
         SetZone("Procesar pedido", prefix + "Esperando la confirmación del pedido...");
         await RunStep(delegate {
             return ClickProcessPaymentMethod();
         }, null);
         await RunStep(delegate {
-            return WaitForOrderSummary(data);
+            return FinishReleaseReview(data);
         }, null);
         // The order is confirmed without user input once the summary for this title has appeared.
         Log(currentZone, "Confirmación automática", data.Title);
         await RunStep(delegate {
-            return ConfirmOrder(data);
-        }, () => RecoverConfirmOrder());
-        await RunStep(delegate {
-            return WaitForOrderProcessedOrInvestigation();
+            return OrderPreview(data);
+        }, () => StepIsProcessOrderGone());
+        await RunStep(async delegate {
+            await StepWaitProcessOrderGone();
+            await AcceptLegacyAgents();
         }, null);
         Log(currentZone, "Pedido procesado", data.Title);
     }

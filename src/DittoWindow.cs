@@ -153,7 +153,7 @@ internal sealed partial class DittoWindow : Form
         StyleButton(home, "Ir a Mi música", 147,
             Color.FromArgb(35, 27, 48), Color.FromArgb(76, 60, 95));
 
-        start.Click += StartAutomation;
+        start.Click += OnStartClick;
         pause.Enabled = false;
         pause.Click += TogglePause;
         resume.Enabled = false;
@@ -383,23 +383,10 @@ internal sealed partial class DittoWindow : Form
 
     private static void RoundCorners(Control control, int radius)
     {
-        Action apply = delegate
-        {
-            // A control with zero width or height gets no region, which avoids creating an empty
-            // one.
-            if (control.Width <= 0 || control.Height <= 0) return;
-            IntPtr region = NativeMethods.CreateRoundRectRgn(
-                0, 0, control.Width + 1, control.Height + 1, radius, radius);
-            Region old = control.Region;
-            control.Region = Region.FromHrgn(region);
-            // Region.FromHrgn makes its own copy, so the native handle is deleted straight away.
-            NativeMethods.DeleteObject(region);
-            // The previous region is disposed only after the new one is assigned, so the control
-            // always holds a valid region.
-            if (old != null) old.Dispose();
-        };
-        control.Resize += (sender, e) => apply();
-        apply();
+        RoundedCorners corners = new RoundedCorners { control = control, radius = radius };
+        corners.apply = corners.Apply;
+        control.Resize += corners.OnResize;
+        corners.apply();
     }
 
     /// <summary>
@@ -563,99 +550,6 @@ internal sealed partial class DittoWindow : Form
         RefreshSongStates();
     }
 
-    private async Task RunBatch(int firstReleaseIndex)
-    {
-        for (int i = firstReleaseIndex; i < releases.Count; i++)
-        {
-            // The loop stops before starting another song if a pause was requested or a review is
-            // still open.
-            if (pauseRequested || awaitingReview) break;
-            try
-            {
-                await UploadOne(releases[i], i + 1, releases.Count);
-                // When a pause arrives during the last step, the song is not marked completed,
-                // even though UploadOne returned normally.
-                if (!pauseRequested)
-                {
-                    if (recovery != null) MarkSong("Completada");
-                    SetStatus("¡Lanzamiento " + (i + 1) + " de " + releases.Count + " completado!");
-                    await Task.Delay(1600);
-                }
-            }
-            catch (PauseRequestedException)
-            {
-                if (recovery != null) MarkSong("Pausada");
-                Log(currentZone, "Pausada", "Se detuvo en el punto seguro");
-                SetStatus("Proceso pausado en: " + currentZone + ".");
-                break;
-            }
-            catch (Exception ex)
-            {
-                // An exception raised while a review is pending marks the song "Revisar" instead
-                // of "Con error", and the loop goes on without the blocking dialog.
-                if (recovery != null) MarkSong(awaitingReview ? "Revisar" : "Con error", ex.Message);
-                Log(currentZone, awaitingReview ? "Revisar" : "Error controlado", ex.Message);
-                SetStatus(awaitingReview
-                    ? "Verificación pendiente en " + currentZone + ". Completa el paso humano o salta la canción."
-                    : "La canción quedó registrada. Revisa el error y continúa desde el historial.");
-                if (!awaitingReview)
-                {
-                    MessageBox.Show(this,
-                        "Se detuvo la automatización para evitar enviar datos incompletos.\n\nRevisa en pantalla y repite la última canción desde el historial.\n\nDetalle: " + ex.Message,
-                        "Automatización detenida", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    // Any other error stops the whole batch, so later songs are not sent while the
-                    // cause is unknown.
-                    break;
-                }
-            }
-        }
-        // The recovery record is closed only when every song is "Completada" and nothing is paused
-        // or waiting. A batch with skipped or failed songs stays recoverable.
-        if (recovery != null && !awaitingReview && !pauseRequested &&
-            recovery.States.TrueForAll(delegate(string state) { return state == "Completada"; }))
-        {
-            recovery.Complete();
-            SetStatus("¡Todos los lanzamientos del lote quedaron completados!");
-        }
-    }
-
-    /// <summary>
-    /// Runs one step, retrying it after each manual review until it succeeds, is found already
-    /// done, or a pause or skip ends the song.
-    /// </summary>
-    private async Task RunStep(Func<Task> action, Func<Task<bool>> completedAfterReview = null)
-    {
-        while (true)
-        {
-            // The pause flag is checked before every attempt, so a pause takes effect only between
-            // actions, never halfway through one.
-            if (pauseRequested) throw new PauseRequestedException();
-            try
-            {
-                await action();
-                return;
-            }
-            catch (ManualVerificationRequiredException ex)
-            {
-                // Before asking for human help, the page is checked to see whether the step
-                // already went through, for example after the user finished it by hand. If so, the
-                // step is treated as done without waiting.
-                if (completedAfterReview != null && await completedAfterReview())
-                {
-                    SetStatus("«" + activeReleaseTitle + "» ya superó " + currentZone + ". Continuando...");
-                    return;
-                }
-                // A false answer means the song is skipped. It leaves the step loop through the
-                // same pause exception used for a real pause.
-                bool retry = await WaitForManualReview(ex);
-                if (!retry) throw new PauseRequestedException();
-                // The pause flag is checked again after the wait, because the user may have asked
-                // for a pause while the review was open.
-                if (pauseRequested) throw new PauseRequestedException();
-            }
-        }
-    }
-
     private async Task<bool> WaitForManualReview(Exception ex)
     {
         // The recovery URL is saved only on the first review of a song. A reviewed song keeps the
@@ -752,15 +646,15 @@ internal sealed partial class DittoWindow : Form
         {
             // Until the external Edge connection exists, every page check reports false.
             if (edge == null) return false;
-            string ok = (await edge.Evaluate(expression)) as string;
-            return ok == "true";
+            object ok = await edge.EvaluateAsync(expression);
+            return ok is bool && (bool)ok;
         }
         else
         {
             string ok = await web.CoreWebView2.ExecuteScriptAsync(expression);
             // ExecuteScriptAsync returns its result as JSON, so a boolean arrives as true, while a
             // returned string arrives quoted as "true". Both forms are accepted. The external Edge
-            // path compares against the plain string only.
+            // path receives parsed values, so only a real true counts there.
             return ok == "true" || ok == "\"true\"";
         }
     }

@@ -64,8 +64,8 @@ internal sealed partial class DittoWindow : Form {
   await SetInput("input[name=title]", data.Title);
   await SetInput("input[name=copyrightHolder]", data.Composer);
   await SetInput("input[name=productionHolder]", data.Composer);
-  await SelectSearch("primaryGenre.id", new [] { data.Genre, GenreEnglish(data.Genre) });
-  await SelectSearch("language.id", new [] { data.Language, LanguageEnglish(data.Language) });
+  await SelectOption("primaryGenre.id", new [] { data.Genre, GenreEnglish(data.Genre) });
+  await SelectOption("language.id", new [] { data.Language, LanguageEnglish(data.Language) });
  }
  async Task FillCurrentTrackMetadata(ReleaseData data){
   await SetInput("input[name='contributors.0.name']", data.Composer);

@@ -4,16 +4,13 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
 
-namespace LorneZa
+/// <summary>
+/// One tab of the separately running browser, holding its DevTools WebSocket address.
+/// </summary>
+sealed class EdgeTabInfo
 {
-    /// <summary>
-    /// One tab of the separately running browser, holding its DevTools WebSocket address.
-    /// </summary>
-    sealed class EdgeTabInfo
-    {
-        public string Title;
-        public string Url;
-        public string WebSocketUrl;
-        public override string ToString() { return Title + "  —  " + Url; }
-    }
+    public string Title;
+    public string Url;
+    public string WebSocketUrl;
+    public override string ToString() { return Title + "  —  " + Url; }
 }
