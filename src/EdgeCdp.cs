@@ -21,7 +21,9 @@ internal sealed class EdgeCdp:IDisposable{
   return await OpenSelectedTab(owner,"Sophymusic","https://portal.sophymusic.com/user-portal/releases/manage/1","LanriTraS","EdgeProfile","sophymusic.com",9224);
  }
  static async Task<EdgeCdp> OpenSelectedTab(IWin32Window owner,string product,string startUrl,string appFolder,string profileName,string requiredHost,int port){
-  string edge=@"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
+  // LORNEZA_EDGE names another Edge (or a browser speaking its DevTools protocol) to start instead.
+  string edge=Environment.GetEnvironmentVariable("LORNEZA_EDGE");
+  if(string.IsNullOrEmpty(edge)||!File.Exists(edge))edge=@"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe";
   if(!File.Exists(edge))edge=@"C:\Program Files\Microsoft\Edge\Application\msedge.exe";
   if(!File.Exists(edge))throw new FileNotFoundException("No se encontró Microsoft Edge.");
   string profile=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),appFolder,profileName);
