@@ -48,7 +48,7 @@ public class BatchTests
         using (var portal = new Portal())
             Ui.Run(async () =>
             {
-                MusicApp app = Ui.OpenMain();
+                MusicApp app = await Ui.OpenMain();
                 Fill(app, portal.Songs("Primera Luz", "Segunda Voz"));
                 DittoWindow window = await OpenConnected(() => { Ui.Click(app, "▶  ABRIR DITTO Y CARGAR"); return Ditto(); });
                 Ui.Click(window, "Subir y completar automáticamente");
@@ -81,7 +81,7 @@ public class BatchTests
             File.WriteAllText(portal.Ledger, "{\"title\": \"Primera Luz\", \"releaseDate\": \"2026/01/10\"}\n");
             Ui.Run(async () =>
             {
-                MusicApp app = Ui.OpenMain();
+                MusicApp app = await Ui.OpenMain();
                 Fill(app, portal.Songs("Primera Luz", "Segunda Voz"));
                 DittoWindow window = await OpenConnected(() => { Ui.Click(app, "▶  ABRIR DITTO Y CARGAR"); return Ditto(); });
                 Ui.Click(window, "Subir y completar automáticamente");
@@ -122,8 +122,9 @@ public class BatchTests
             Ui.Run(async () =>
             {
                 // The main window offers the pending batch and opens it in the Ditto window.
-                MusicApp app = Ui.OpenMain();
-                DittoWindow window = await OpenConnected(() => { Ui.Until(() => Ditto() != null, 20, "pending batch").Wait(); return Ditto(); });
+                MusicApp app = await Ui.OpenMain();
+                await Ui.Until(() => Ditto() != null, 20, "pending batch");
+                DittoWindow window = await OpenConnected(Ditto);
                 Ui.Click(window, "Subir y completar automáticamente");
                 await BatchEnd(window);
                 Assert.Contains(Ui.Seen, m => m.StartsWith("Se retomará el lote anterior desde la canción “Primera Luz”"));

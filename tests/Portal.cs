@@ -79,6 +79,7 @@ internal sealed class Portal : IDisposable
         try { server.Kill(); } catch { }
         try { Process.Start("pkill", "-f remote-debugging-port=9223").WaitForExit(); } catch { }
         if (File.Exists(BatchRecovery.FilePath)) File.Delete(BatchRecovery.FilePath);
+        Environment.SetEnvironmentVariable("LORNEZA_EDGE", null);
     }
 
     static string FindRoot()

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -77,7 +78,7 @@ internal static class Ui
 
     static void AnswerOpenDialogs()
     {
-        foreach (Form form in System.Linq.Enumerable.ToList(System.Linq.Enumerable.Cast<Form>(Application.OpenForms)))
+        foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
         {
             if (!form.Visible || !form.Modal || answered.Contains(form)) continue;
             answered.Add(form);
@@ -126,11 +127,16 @@ internal static class Ui
         return null;
     }
 
-    public static MusicApp OpenMain()
+    /// <summary>
+    /// Opens the main window as Main does after the licence, and waits until it has fallen back to
+    /// its Windows Forms view (WebView2 has no runtime here).
+    /// </summary>
+    public static async Task<MusicApp> OpenMain()
     {
         Seen.Clear();
         MusicApp app = (MusicApp)Activator.CreateInstance(typeof(MusicApp), true);
         app.Show();
+        await Until(() => Seen.Exists(m => m.Contains("vista de respaldo")) && !Application.OpenForms.Cast<Form>().Any(f => f.Modal && f.Visible), 30, "fallback view");
         return app;
     }
 }
