@@ -155,4 +155,18 @@ public class JobTests
             app.Close();
         });
     }
+
+    [Fact]
+    public void InterfacePageIsEmbeddedWithEveryFieldAndAction()
+    {
+        string page;
+        using (Stream stream = typeof(MusicApp).Assembly.GetManifestResourceStream("LorneZaInterface.html"))
+        using (var reader = new StreamReader(stream)) page = reader.ReadToEnd();
+        foreach (string field in new[] { "title", "artist", "composer", "producer", "performer", "label", "stores", "genre", "language", "explicitLyrics", "published", "style", "browserMode" })
+            Assert.Contains("data-field=\"" + field + "\"", page);
+        foreach (string action in new[] { "chooseAudio", "variant", "saveCover", "saveForm", "importForm", "export", "openDitto", "updates" })
+            Assert.Contains("data-action=\"" + action + "\"", page);
+        Assert.Contains("postMessage({ action: \"ready\" })", page);
+        Assert.Contains("action: \"set\", field: field.dataset.field", page);
+    }
 }
