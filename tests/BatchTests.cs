@@ -74,6 +74,65 @@ public class BatchTests
     }
 
     [Fact]
+    public void PauseHoldsTheSongUntilResumed()
+    {
+        using (var portal = new Portal())
+            Ui.Run(async () =>
+            {
+                MusicApp app = await Ui.OpenMain();
+                Fill(app, portal.Songs("Primera Luz"));
+                DittoWindow window = await OpenConnected(() => { Ui.Click(app, "▶  ABRIR DITTO Y CARGAR"); return Ditto(); });
+                Ui.Click(window, "Subir y completar automáticamente");
+                await Ui.Until(() => States(window)[0] == "1. En curso · Primera Luz", 60, "song started");
+                Ui.Click(window, "Pausar");
+                // The action under way ends at the next safe point; after that nothing moves.
+                await Task.Delay(2000);
+                string history = ((TextBox)Ui.Field(window, "history")).Text;
+                await Task.Delay(5000);
+                Assert.Equal(history, ((TextBox)Ui.Field(window, "history")).Text);
+                Assert.Equal(new[] { "1. Pausada · Primera Luz" }, States(window));
+                Assert.Empty(portal.Orders());
+                Ui.Click(window, "Reanudar");
+                await BatchEnd(window);
+                Assert.Equal(new[] { "Primera Luz" }, portal.Orders().Select(o => (string)o["title"]).ToArray());
+                Assert.Equal(new[] { "1. Completada · Primera Luz" }, States(window));
+                window.Close();
+                app.Close();
+            }, 600);
+    }
+
+    [Fact]
+    public void GoHomeBringsTheBrowserBackToMyMusic()
+    {
+        using (var portal = new Portal())
+            Ui.Run(async () =>
+            {
+                MusicApp app = await Ui.OpenMain();
+                Fill(app, portal.Songs("Primera Luz"));
+                DittoWindow window = await OpenConnected(() => { Ui.Click(app, "▶  ABRIR DITTO Y CARGAR"); return Ditto(); });
+                var edge = (EdgeCdp)Ui.Field(window, "edge");
+                string id = portal.Post("/api/drafts", "{\"title\": \"Primera Luz\"}")["id"].ToString();
+                await edge.NavigateAsync("https://dashboard.dittomusic.com/releases/v2/" + id + "/builder/1");
+                await Shows(edge, "https://dashboard.dittomusic.com/releases/v2/" + id + "/builder/1");
+                Ui.Click(window, "Ir a Mi música");
+                await Ui.Until(() => ((Label)Ui.Field(window, "status")).Text == "Regresando al panel de lanzamientos.", 20, "navigation sent");
+                await Shows(edge, "https://dashboard.dittomusic.com/music");
+                window.Close();
+                app.Close();
+            }, 300);
+    }
+
+    /// <summary>Waits until the browser's page is at the given address.</summary>
+    static async Task Shows(EdgeCdp edge, string url)
+    {
+        for (int waited = 0; Convert.ToString(await edge.EvaluateAsync("location.href")) != url; waited += 200)
+        {
+            if (waited > 20000) throw new TimeoutException("The browser is not at " + url);
+            await Task.Delay(200);
+        }
+    }
+
+    [Fact]
     public void SongAlreadyListedStopsForReviewAndIsSkipped()
     {
         using (var portal = new Portal())

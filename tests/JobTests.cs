@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -39,6 +40,25 @@ public class JobTests
     {
         LicenseService.SaveKey("  ABCD-1234  ");
         Assert.Equal("ABCD-1234", LicenseService.LoadKey());
+    }
+
+    [Fact]
+    public void LicenceWindowRefusesAnEmptyKey()
+    {
+        string file = (string)typeof(LicenseService).GetField("LicenseFile", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        File.Delete(file);
+        Ui.Run(async () =>
+        {
+            Ui.Seen.Clear();
+            var window = new LicenseWindow("");
+            window.Show();
+            Ui.Click(window, "ACTIVAR LICENCIA");
+            await Ui.Until(() => Ui.Seen.Contains("Introduce tu clave de licencia."), 20, "refusal");
+            Assert.True(window.Visible);
+            Assert.NotEqual(DialogResult.OK, window.DialogResult);
+            Assert.False(File.Exists(file));
+            window.Close();
+        });
     }
 
     [Fact]
