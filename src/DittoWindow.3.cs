@@ -145,8 +145,8 @@ sealed partial class DittoWindow : Form
                 return;
             }
         Log("Lote", "Inicio", releases.Count + " lanzamiento(s)");
-        // A resumed batch starts at the saved active song; later songs the checkpoint already
-        // marks as done are still looped over by RunBatch.
+        // A resumed batch starts at the saved active song; RunBatch passes over later songs the
+        // checkpoint already marks as done.
         await RunBatch(restartingBatch ? recovery.ActiveIndex : 0);
     }
 
@@ -192,6 +192,7 @@ sealed partial class DittoWindow : Form
             {
                 for (int index = firstReleaseIndex; index < releases.Count; index++)
                 {
+                    if (recovery.States[index] == "Completada" || recovery.States[index] == "Omitida") continue;
                     activeReleaseIndex = index;
                     activeReleaseTitle = releases[index].Title;
                     MarkSong("En curso", null);

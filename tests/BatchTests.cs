@@ -162,7 +162,8 @@ public class BatchTests
     {
         using (var portal = new Portal())
         {
-            string audio = portal.Songs("Primera Luz")[0];
+            List<string> songs = portal.Songs("Primera Luz", "Segunda Voz");
+            string audio = songs[0];
             string cover = Path.Combine(portal.Folder, "cover.jpg");
             using (var bitmap = new System.Drawing.Bitmap(1600, 1600)) bitmap.Save(cover, System.Drawing.Imaging.ImageFormat.Jpeg);
             // The draft stopped in builder step 3: audio, artwork, details and credits are in.
@@ -173,8 +174,11 @@ public class BatchTests
             portal.Post("/api/drafts/" + id + "/save", "{\"step\": \"upload-artwork\", \"artworkConfirmed\": true}");
             portal.Post("/api/drafts/" + id + "/save", "{\"step\": \"builder/2\", \"genre\": \"Pop\", \"language\": \"Spanish\", \"contributors\": [\"Ana Ruiz\", \"Ana Ruiz\", \"Beto Sanz\", \"Luna Norte\"]}");
             var release = new ReleaseData { AudioPath = audio, CoverPath = cover, Title = "Primera Luz", Artist = "Luna Norte", Composer = "Ana Ruiz", Producer = "Beto Sanz", Performer = "Luna Norte", Genre = "Pop", Language = "Español", Label = "Independiente", ReleaseDate = ReleaseDatePolicy.Current };
-            BatchRecovery saved = BatchRecovery.Create(new List<ReleaseData> { release }, true);
+            // A later song that the checkpoint marks as done is not uploaded again.
+            var done = new ReleaseData { AudioPath = songs[1], CoverPath = cover, Title = "Segunda Voz", Artist = "Luna Norte", ReleaseDate = ReleaseDatePolicy.Current };
+            BatchRecovery saved = BatchRecovery.Create(new List<ReleaseData> { release, done }, true);
             saved.States[0] = "En curso";
+            saved.States[1] = "Completada";
             saved.ActiveZone = "Programación";
             saved.ActiveUrl = "https://dashboard.dittomusic.com/releases/v2/" + id + "/builder/3";
             saved.Save();
@@ -193,7 +197,7 @@ public class BatchTests
                 Assert.Equal("Pop", orders[0]["genre"]);
                 Assert.Equal(ReleaseDatePolicy.Current.ToString("yyyy/MM/dd"), orders[0]["releaseDate"]);
                 Assert.Single(portal.Drafts());
-                Assert.Equal(new[] { "1. Completada · Primera Luz" }, States(window));
+                Assert.Equal(new[] { "1. Completada · Primera Luz", "2. Completada · Segunda Voz" }, States(window));
                 window.Close();
                 app.Close();
             }, 600);
