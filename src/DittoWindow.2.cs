@@ -282,7 +282,7 @@ internal sealed partial class DittoWindow : Form {
         // When the control is missing, the error includes the file-related page text and the
         // visible button labels.
         if (!await ClickBrowserElement(ActionableAnyTextExpression("['confirmar','confirm']", false))) {
-            object diagnostic = await Evaluate("JSON.stringify([...document.querySelectorAll('div,p,span,li,label')].map(e=>[e,(e.innerText||e.textContent||'').trim().toLocaleLowerCase(),document.activeElement===e?1:0]).filter(x=>{const n=x[1];return n.includes('archivo')||n.includes('file')||n.includes('supporting')||n.includes('upstream')}).sort((a,b)=>(b[2]-a[2]))[0].join('|'))");
+            object diagnostic = await Evaluate("JSON.stringify([...document.querySelectorAll('div,p,span,li,label')].map(e=>[e,(e.innerText||e.textContent||'').trim().toLocaleLowerCase(),document.activeElement===e?1:0]).filter(x=>{const n=x[1];return n.includes('archivo')||n.includes('file')||n.includes('supporting')||n.includes('upstream')}).sort((a,b)=>(b[2]-a[2]))[0]?.join('|'))");
             object buttons = await Evaluate("JSON.stringify([...document.querySelectorAll('button,a,[role=button]')].filter(e=>e.getClientRects().length>0).map(e=> (e.innerText||e.textContent||e.value||'').trim()))");
             throw new Exception("No se muestra Confirmar; corrige el archivo antes de continuar. Actividad: " + diagnostic + " · Opciones: " + buttons);
         }
@@ -302,7 +302,7 @@ internal sealed partial class DittoWindow : Form {
     /// is absent.
     /// </summary>
     async Task SetDate(DateTime date) {
-        string script = "(()=>{const el=document.querySelector('input[name=releaseDate]');if(!el)return null;const nativeSetter=Object.getOwnPropertyDescriptor(window.HTMLInputElement.prototype,'value').set;nativeSetter.call(el,'" + date.ToString("yyyy/MM/dd") + "');el.dispatchEvent(new Event('input',{bubbles:true}));el.dispatchEvent(new Event('change',{bubbles:true}));return el.value})()";
+        string script = "(()=>{const el=document.querySelector('input[name=releaseDate]');if(!el)return null;const nativeSetter=Object.getOwnPropertyDescriptor(window.HTMLInputElement.prototype,'value').set;nativeSetter.call(el,'" + date.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture) + "');el.dispatchEvent(new Event('input',{bubbles:true}));el.dispatchEvent(new Event('change',{bubbles:true}));return el.value})()";
         await Evaluate(script);
     }
 
@@ -419,7 +419,7 @@ internal sealed partial class DittoWindow : Form {
     /// <summary>
     /// The schedule counts as applied once the builder shows the release's own date.
     /// </summary>
-    Task ApplyScheduleFor(ReleaseData data) => WaitFor("document.querySelector('input[name=releaseDate]').value==='" + data.ReleaseDate.ToString("yyyy/MM/dd") + "'", 10000);
+    Task ApplyScheduleFor(ReleaseData data) => WaitFor("document.querySelector('input[name=releaseDate]').value==='" + data.ReleaseDate.ToString("yyyy/MM/dd", System.Globalization.CultureInfo.InvariantCulture) + "'", 10000);
     /// <summary>
     /// Paid extras raise the allowed sales count; anything but 0 stops the step for review.
     /// </summary>

@@ -86,9 +86,9 @@ internal sealed partial class DittoWindow : Form
     private async Task<bool> ClickByVisibleTextAsync(string text)
     {
         string encoded = json.Serialize(text);
-        // This only reports whether a visible element's text contains the label. Nothing is
-        // clicked. Generic div and span elements are included.
-        string script = "(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();const v=e=>e.getClientRects().length>0&&getComputedStyle(e).visibility!=='hidden'&&getComputedStyle(e).display!=='none';const q=n("+encoded+");return [...document.querySelectorAll('button,a,[role=button],input[type=button],input[type=submit],div,span')].some(e=>v(e)&&n(e.innerText||e.value).includes(q))})()";
+        // Clicks the innermost visible element whose text contains the label, so a container div
+        // around the control is not the one clicked. Generic div and span elements are included.
+        string script = "(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();const v=e=>e.getClientRects().length>0&&getComputedStyle(e).visibility!=='hidden'&&getComputedStyle(e).display!=='none';const q=n("+encoded+");let m=[...document.querySelectorAll('button,a,[role=button],input[type=button],input[type=submit],div,span')].filter(e=>v(e)&&n(e.innerText||e.value).includes(q));let e=m.find(x=>!m.some(y=>y!==x&&x.contains(y)));if(!e)return false;e.scrollIntoView({block:'center'});e.focus();e.click();return true})()";
         object result = await Evaluate(script);
         return result is bool && (bool)result;
     }

@@ -69,10 +69,11 @@ internal sealed partial class DittoWindow : Form
   private async Task SetCheckbox(string selector, bool value)
   {
     string selectorJson = json.Serialize((object)selector);
-    // Clicks only when the state differs, so calling this twice never toggles back. The script's
-    // result is ignored, so a missing checkbox passes silently.
+    // Clicks only when the state differs, so calling this twice never toggles back. A missing
+    // checkbox stops the step.
     string script = "(()=>{let e=document.querySelector(" + selectorJson + ");if(!e)return false;if(e.checked!==" + (value ? "true" : "false") + ")e.click();return true})()";
-    await Evaluate(script);
+    object result = await Evaluate(script);
+    if (!(result is bool) || !(bool)result) throw new InvalidOperationException("No encontré la casilla " + selector + ".");
   }
 
   private async Task SelectOption(string id, string[] values)

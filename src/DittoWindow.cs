@@ -709,17 +709,17 @@ internal sealed partial class DittoWindow : Form
             // the picker are the local calendar day.
             DateTime usaTarget = data.ReleaseDate.Kind == DateTimeKind.Utc
                 ? data.ReleaseDate.ToLocalTime() : data.ReleaseDate;
-            // The combined script returns a pipe-separated string rather than true, so this
-            // comparison with "true" decides the result.
+            // The stage counts as passed when the date is set, the consent box (if shown) is
+            // checked and at least one checkbox is checked.
             return await BrowserMatches(LaunchPicker.DateScript(24, usaTarget.Year, usaTarget.Month, usaTarget.Day)
-                + "(function(){var consent=document.querySelector('#album-consent-checkbox');var pick=pickDate(new Date(args.year,args.month-1,args.day),args.category,function(){return document.querySelectorAll('input[type=checkbox]:checked').length>0;});return lbl(pick.ok)+'|'+new Date(pick.actual).toISOString()+'|'+(consent?consent.checked:true)+'|'+(pick.checkedCount>0||!!document.querySelector('input[type=checkbox]:checked'));})();");
+                + "(function(){var consent=document.querySelector('#album-consent-checkbox');var pick=pickDate(new Date(args.year,args.month-1,args.day),args.category,function(){return document.querySelectorAll('input[type=checkbox]:checked').length>0;});return pick.ok&&(consent?consent.checked:true)&&(pick.checkedCount>0||!!document.querySelector('input[type=checkbox]:checked'));})();");
         }
         if (currentZone == "Lanzamiento digital")
         {
             DateTime gTarget = data.ReleaseDate.Kind == DateTimeKind.Utc
                 ? data.ReleaseDate.ToLocalTime() : data.ReleaseDate;
             return await BrowserMatches(LaunchPicker.DateScript(25, gTarget.Year, gTarget.Month, gTarget.Day)
-                + "(function(){var pick=pickDate(new Date(args.year,args.month-1,args.day),args.category);return lbl(pick.ok)+'|'+new Date(pick.actual).toISOString();})();");
+                + "(function(){var pick=pickDate(new Date(args.year,args.month-1,args.day),args.category);return pick.ok;})();");
         }
         // The drop-credits stage is done when the gold-credits product element carries data-value
         // "1" on a new-album page.

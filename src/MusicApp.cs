@@ -199,7 +199,7 @@ internal sealed class MusicApp : Form
             else if (action == "importForm") ImportForm(this, EventArgs.Empty);
             else if (action == "export") ExportRelease(this, EventArgs.Empty);
             else if (action == "openDitto") OpenDittoAutomation(this, EventArgs.Empty);
-            else if (action == "updates") new UpdateWindow().ShowDialog(this);
+            else if (action == "updates") using (UpdateWindow window = new UpdateWindow()) window.ShowDialog(this);
         }
         catch (Exception ex)
         {
@@ -358,7 +358,7 @@ internal sealed class MusicApp : Form
         panel.Controls.Add(importForm);
 
         Button updates = Action("Buscar actualizaciones / Descargar");
-        updates.Click += delegate { new UpdateWindow().ShowDialog(this); };
+        updates.Click += delegate { using (UpdateWindow window = new UpdateWindow()) window.ShowDialog(this); };
         panel.Controls.Add(updates);
 
         Button export = Action("↗  Exportar ficha del lanzamiento");

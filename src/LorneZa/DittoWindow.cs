@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
@@ -12,7 +13,7 @@ sealed partial class DittoWindow : Form
 {
     private async Task SelectDateAsync(DateTime date)
     {
-        string isoDate = date.ToString("yyyy-MM-dd");
+        string isoDate = date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         string isoDateJson = json.Serialize(isoDate);
         // The date field is opened by clicking its input; without an open calendar no day
         // cells exist to click.
@@ -35,7 +36,7 @@ sealed partial class DittoWindow : Form
                 await Task.Delay(350);
                 // The input may show the date in several layouts, so any of these counts as
                 // confirmation that the click took effect.
-                string[] accepted = new[] { isoDate, date.ToString("dd/MM/yyyy"), date.ToString("MM/dd/yyyy"), date.ToString("d/M/yyyy"), date.ToString("M/d/yyyy"), date.ToString("dd-MM-yyyy") };
+                string[] accepted = new[] { isoDate, date.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture), date.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), date.ToString("d/M/yyyy", CultureInfo.InvariantCulture), date.ToString("M/d/yyyy", CultureInfo.InvariantCulture), date.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture) };
                 string checkScript = "(()=>{let e=document.querySelector('input[aria-label=\"Datepicker input\"]');return !!e&&" + json.Serialize(accepted) + ".includes(e.value.trim())})()";
                 object confirmed = await Evaluate(checkScript);
                 selected = confirmed is bool && (bool)confirmed;
