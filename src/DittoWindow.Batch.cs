@@ -9,20 +9,18 @@ using Microsoft.Web.WebView2.Core;
 
 sealed partial class DittoWindow : Form
 {
-    sealed partial class i
+    sealed partial class LayoutDecorations
     {
-        public DittoWindow fn;
-        public Panel statusPanel, browserHead;
         public void OnStatusPanelResize(object sender, EventArgs e)
         {
             // Keeps the badge 22 pixels from the right edge; the status text ends 40 pixels before
             // it but never gets narrower than 200.
-            fn.stateBadge.Location = new Point(statusPanel.ClientSize.Width - fn.stateBadge.Width - 22, 20);
-            fn.status.Width = Math.Max(200, fn.stateBadge.Left - 40);
+            window.stateBadge.Location = new Point(statusPanel.ClientSize.Width - window.stateBadge.Width - 22, 20);
+            window.status.Width = Math.Max(200, window.stateBadge.Left - 40);
         }
         public void OnBrowserHeadResize(object sender, EventArgs e)
         {
-            fn.zoneLabel.Location = new Point(browserHead.ClientSize.Width - fn.zoneLabel.Width - 19, 17);
+            window.zoneLabel.Location = new Point(browserHead.ClientSize.Width - window.zoneLabel.Width - 19, 17);
         }
     }
 
