@@ -716,9 +716,9 @@ internal sealed partial class DittoWindow : Form
         }
         if (currentZone == "Lanzamiento digital")
         {
-            DateTime gTarget = data.ReleaseDate.Kind == DateTimeKind.Utc
+            DateTime digitalTarget = data.ReleaseDate.Kind == DateTimeKind.Utc
                 ? data.ReleaseDate.ToLocalTime() : data.ReleaseDate;
-            return await BrowserMatches(LaunchPicker.DateScript(25, gTarget.Year, gTarget.Month, gTarget.Day)
+            return await BrowserMatches(LaunchPicker.DateScript(25, digitalTarget.Year, digitalTarget.Month, digitalTarget.Day)
                 + "(function(){var pick=pickDate(new Date(args.year,args.month-1,args.day),args.category);return pick.ok;})();");
         }
         // The drop-credits stage is done when the gold-credits product element carries data-value
