@@ -29,9 +29,6 @@ sealed partial class DittoWindow : Form
         public Action apply;
         public Control control;
         public int radius;
-        public RoundedCorners()
-        {
-        }
         /// <summary>
         /// Clips the control to a rounded rectangle. The diameter is capped by the smaller side, so
         /// with radius 12 on a 100x20 control d is 20 and the short ends become half circles.

@@ -16,7 +16,7 @@ internal sealed partial class DittoWindow : Form
     /// </summary>
     private async Task ClickLabeledButton(params string[] labels)
     {
-        string expression = ActionableAnyTextExpression(json.Serialize(new List<string>(labels)), false);
+        string expression = ActionableAnyTextExpression(json.Serialize(labels), false);
         for (int attempt = 0; attempt < 40; attempt++)
         {
             if (await ClickBrowserElement(expression))
@@ -35,7 +35,7 @@ internal sealed partial class DittoWindow : Form
     /// </summary>
     private async Task ClickButtonStartingWith(params string[] labels)
     {
-        string expression = ActionableAnyTextExpression(json.Serialize(new List<string>(labels)), true);
+        string expression = ActionableAnyTextExpression(json.Serialize(labels), true);
         for (int attempt = 0; attempt < 40; attempt++)
         {
             if (await ClickBrowserElement(expression))
@@ -69,10 +69,9 @@ internal sealed partial class DittoWindow : Form
             for (int wait = 0; wait < 12; wait++)
             {
                 object reached = await Evaluate("location.href.includes('/builder/2')");
-                object done = reached;
                 // Evaluate returns an object, so anything other than a true bool, including null
                 // or a failed script, counts as not yet arrived.
-                if (done is bool && (bool)done)
+                if (reached is bool && (bool)reached)
                 {
                     Log(currentZone, "Avance", "Detalles abierto");
                     return;
@@ -83,13 +82,11 @@ internal sealed partial class DittoWindow : Form
             // Fallback click run inside the page: whitespace is collapsed and case folded so the
             // visible label must equal "confirmar" or "confirm" exactly, and getClientRects skips
             // hidden elements.
-            object solved = await Evaluate("(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();let e=[...document.querySelectorAll('button,a,[role=button]')].find(x=>x.getClientRects().length&&['confirmar','confirm'].includes(n(x.innerText||x.textContent||x.value)));if(!e)return false;e.focus();e.click();return true})()");
-            object done2;
+            await Evaluate("(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();let e=[...document.querySelectorAll('button,a,[role=button]')].find(x=>x.getClientRects().length&&['confirmar','confirm'].includes(n(x.innerText||x.textContent||x.value)));if(!e)return false;e.focus();e.click();return true})()");
             for (int wait = 0; wait < 12; wait++)
             {
                 object reached = await Evaluate("location.href.includes('/builder/2')");
-                done2 = reached;
-                if (done2 is bool && (bool)done2)
+                if (reached is bool && (bool)reached)
                 {
                     Log(currentZone, "Avance", "Detalles abierto mediante respaldo");
                     return;
@@ -122,20 +119,18 @@ internal sealed partial class DittoWindow : Form
             for (int attempt = 0; attempt < 16; attempt++)
             {
                 object opened = await Evaluate("document.body.innerText.includes('Créditos de la pista')||document.body.innerText.includes('Track credits')");
-                object done = opened;
-                if (done is bool && (bool)done) return;
+                if (opened is bool && (bool)opened) return;
                 await Task.Delay(250);
             }
 
             Log(currentZone, "Clic de respaldo", "Ejecutando el botón directamente");
             // Scrolls the button to the center before the scripted click so it is on screen when
             // clicked.
-            object clicked = await Evaluate("(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();let e=[...document.querySelectorAll('button,[role=button]')].find(x=>x.getClientRects().length&&['editar metadatos','edit metadata'].includes(n(x.innerText||x.textContent)));if(!e)return false;e.scrollIntoView({behavior:'instant',block:'center'});e.focus();e.click();return true})()");
+            await Evaluate("(()=>{const n=s=>(s||'').replace(/\\s+/g,' ').trim().toLocaleLowerCase();let e=[...document.querySelectorAll('button,[role=button]')].find(x=>x.getClientRects().length&&['editar metadatos','edit metadata'].includes(n(x.innerText||x.textContent)));if(!e)return false;e.scrollIntoView({behavior:'instant',block:'center'});e.focus();e.click();return true})()");
             for (int attempt = 0; attempt < 16; attempt++)
             {
                 object opened = await Evaluate("document.body.innerText.includes('Créditos de la pista')||document.body.innerText.includes('Track credits')");
-                object done = opened;
-                if (done is bool && (bool)done) return;
+                if (opened is bool && (bool)opened) return;
                 await Task.Delay(250);
             }
         }

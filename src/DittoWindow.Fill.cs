@@ -29,8 +29,7 @@ internal sealed partial class DittoWindow : Form {
   await SaveRecoveryUrl();
   MessageBox.Show(this, "La canción “"+activeReleaseTitle+"” se detuvo en: "+currentZone+".\n\n"+ex.Message+"\n\nCorrige el problema sin iniciar otro lanzamiento. Después pulsa «Continuar canción» para reintentar este mismo paso, o «Saltar canción» para omitirla.", "Revisión necesaria", MessageBoxButtons.OK, MessageBoxIcon.Warning);
   // Blocks here, after the warning is closed, until resume or skip completes the source.
-  bool reviewedAndResumed = await pauseDone.Task;
-  bool continueCurrentSong = reviewedAndResumed;
+  bool continueCurrentSong = await pauseDone.Task;
   reviewedCurrentSong = continueCurrentSong;
   if(continueCurrentSong) MarkSong("En curso", null);
   return continueCurrentSong;

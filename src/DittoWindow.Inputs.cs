@@ -16,7 +16,7 @@ internal sealed partial class DittoWindow : Form
   {
     // Serialize yields a quoted JSON string literal, so quotes or backslashes in the value cannot
     // break the script.
-    string valueJson = json.Serialize((object)value);
+    string valueJson = json.Serialize(value);
     // Takes the first visible text input, since offsetParent is null for hidden elements. Setting
     // through the HTMLInputElement prototype setter, then firing bubbling input and change events,
     // lets the page's listeners see the new value.
@@ -27,8 +27,8 @@ internal sealed partial class DittoWindow : Form
 
   private async Task SetInputValue(string selector, string value)
   {
-    string selectorJson = json.Serialize((object)selector);
-    string valueJson = json.Serialize((object)value);
+    string selectorJson = json.Serialize(selector);
+    string valueJson = json.Serialize(value);
     // Clears the field and fires a delete event before inserting, so listeners see the same
     // sequence as typing. Returns whether the value matched right after blur.
     string script = string.Concat(new string[]
@@ -68,7 +68,7 @@ internal sealed partial class DittoWindow : Form
 
   private async Task SetCheckbox(string selector, bool value)
   {
-    string selectorJson = json.Serialize((object)selector);
+    string selectorJson = json.Serialize(selector);
     // Clicks only when the state differs, so calling this twice never toggles back. A missing
     // checkbox stops the step.
     string script = "(()=>{let e=document.querySelector(" + selectorJson + ");if(!e)return false;if(e.checked!==" + (value ? "true" : "false") + ")e.click();return true})()";
@@ -78,8 +78,8 @@ internal sealed partial class DittoWindow : Form
 
   private async Task SelectOption(string id, string[] values)
   {
-    string idJson = json.Serialize((object)id);
-    string valuesJson = json.Serialize((object)values);
+    string idJson = json.Serialize(id);
+    string valuesJson = json.Serialize(values);
     // Matches the shown selection trimmed and case-insensitively against any of the accepted
     // values. It is also used to return early, so an already-correct dropdown is never opened.
     string selectedScript = "(()=>{let input=document.getElementById(" + idJson + ");let box=input&&input.closest('[role=combobox]');let current=box&&box.querySelector('.multiselect__single');return !!current&&" + valuesJson + ".some(v=>current.textContent.trim().toLocaleLowerCase()===v.toLocaleLowerCase())})()";
@@ -131,13 +131,13 @@ internal sealed partial class DittoWindow : Form
     }
     else
     {
-      string moved = json.Serialize((object)new Dictionary<string, object>
+      string moved = json.Serialize(new Dictionary<string, object>
       {
         { "type", "mouseMoved" },
         { "x", x },
         { "y", y }
       });
-      string pressed = json.Serialize((object)new Dictionary<string, object>
+      string pressed = json.Serialize(new Dictionary<string, object>
       {
         { "type", "mousePressed" },
         { "x", x },
@@ -145,7 +145,7 @@ internal sealed partial class DittoWindow : Form
         { "button", "left" },
         { "clickCount", 1 }
       });
-      string released = json.Serialize((object)new Dictionary<string, object>
+      string released = json.Serialize(new Dictionary<string, object>
       {
         { "type", "mouseReleased" },
         { "x", x },

@@ -221,10 +221,9 @@ internal sealed partial class DittoWindow : Form {
         // Option texts are stored on window and read back in a second call.
         await Evaluate("(()=>{const collaborator=document.querySelector('#newArtistsList .select-search');const options=[...collaborator.querySelectorAll('.dropdown[style*=\"block\"] .select-search-option')];window.__lanritraOptions=options.map(o=>o.innerText.trim());return JSON.stringify(window.__lanritraOptions)})()");
         object options = await Evaluate("window.__lanritraOptions");
-        string json = options == null ? "[]" : new JavaScriptSerializer().Serialize(options);
+        string optionsJson = options == null ? "[]" : json.Serialize(options);
         int index = -1;
-        var serializer = new JavaScriptSerializer();
-        var all = serializer.Deserialize<string[]>(json);
+        var all = json.Deserialize<string[]>(optionsJson);
         for (int i = 0; i < all.Length; i++) {
             foreach (string value in values) {
                 if (all[i].ToLowerInvariant() == value.ToLowerInvariant()) { index = i; break; }
@@ -242,7 +241,7 @@ internal sealed partial class DittoWindow : Form {
             }
         }
         // The error message lists the available options to help choose the right role names.
-        if (index < 0) throw new Exception("No se encontró el rol " + string.Join(" o ", values) + ". Opciones disponibles: " + json);
+        if (index < 0) throw new Exception("No se encontró el rol " + string.Join(" o ", values) + ". Opciones disponibles: " + optionsJson);
         // nth-child is 1-based, so index 0 becomes nth-child(1). This assumes options are the only
         // children of their container.
         string selectScript = "(()=>{const collaborator=document.querySelector('#newArtistsList .select-search');const option=collaborator.querySelector('.dropdown[style*=\"block\"] .select-search-option:nth-child(" + (index + 1) + ")');if(!option)return null;option.click();return option.innerText.trim()})()";

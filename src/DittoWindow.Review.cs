@@ -16,9 +16,7 @@ internal sealed partial class DittoWindow : Form
 {
     private async Task RecoverDraft()
     {
-        string activeUrl = recovery.ActiveUrl;
-        if (activeUrl == null)
-            activeUrl = "";
+        string activeUrl = recovery.ActiveUrl ?? "";
         // A draft counts as found only on the builder or artwork pages of the dashboard; the URL
         // saved in recovery may be missing, so null is treated as an empty string.
         bool draftFound = activeUrl.StartsWith("https://dashboard.dittomusic.com/", StringComparison.OrdinalIgnoreCase) && (activeUrl.Contains("/builder/") || activeUrl.Contains("upload-artwork"));
@@ -96,9 +94,7 @@ internal sealed partial class DittoWindow : Form
             await WaitForAnyText(60000, new string[] { "Confirmar & Procesar Pedido", "Confirm & Process Order", "Confirm and Process Order" });
         }
 
-        List<ReleaseData> releases = new List<ReleaseData>();
-        releases.Add(data);
-        string error = DittoWindow.ValidateReleases(releases);
+        string error = ValidateReleases(new List<ReleaseData> { data });
         if (error != null)
             throw new InvalidOperationException(error);
 
